@@ -229,6 +229,7 @@ namespace Populate_Candidates {
                                 cmd.Parameters.AddWithValue("@lastName", sLastName);
                                 cmd.Parameters.AddWithValue("@firstName", sFirstName);
                                 cmd.ExecuteNonQuery();
+                                hsCandidates.Add(candKey);
                             }
                         }
                     }
@@ -237,8 +238,8 @@ namespace Populate_Candidates {
                     myTrans.Commit();
                 }
 
-            } catch (Exception) {
-				Console.WriteLine($"Error during execution. No changes have been made. Hit Enter to exit.");
+            } catch (Exception exceptionObject) {
+				Console.WriteLine($"Error during execution. {exceptionObject.Message}. No changes have been made. Hit Enter to exit.");
 				Console.ReadLine();
 				return;
 			}
