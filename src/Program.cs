@@ -136,18 +136,18 @@ namespace Populate_Candidates {
                     foreach (string strLine in allLines) {
                         string[] csvText = strLine.Split('\t');
                         if (csvText.Length == 2) {
-                            Int32 x = 0;
+                            Int32 ridingID = 0;
                             // A riding line with a non-numeric ID is skipped rather than stopping
                             // the run.
-                            if (Int32.TryParse(csvText[0], out x) && !dicRidings.ContainsKey(x)) {
+                            if (Int32.TryParse(csvText[0], out ridingID) && !dicRidings.ContainsKey(ridingID)) {
                                 // Every new riding starts with 100 total polls and 0 reporting.
-                                cmd.CommandText = $"INSERT INTO elc_riding (rdg_totalpolls, rdg_pollsreporting, rdg_ridingname_1, rdg_ridingname_2, rdg_date, rdg_datafeedID) VALUES (100, 0, @ridingName, @ridingName, '{eDate}', {x})";
+                                cmd.CommandText = $"INSERT INTO elc_riding (rdg_totalpolls, rdg_pollsreporting, rdg_ridingname_1, rdg_ridingname_2, rdg_date, rdg_datafeedID) VALUES (100, 0, @ridingName, @ridingName, '{eDate}', {ridingID})";
                                 cmd.Parameters.Clear();
                                 cmd.Parameters.AddWithValue("@ridingName", csvText[1]);
                                 cmd.ExecuteNonQuery();
                                 // Also recorded so that candidates in a newly added riding resolve
                                 // in the transaction below.
-                                dicRidings.Add(x, (int)cmd.LastInsertedId);
+                                dicRidings.Add(ridingID, (int)cmd.LastInsertedId);
                             }
                         }
                     }
